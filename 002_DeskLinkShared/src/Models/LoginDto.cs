@@ -325,3 +325,20 @@ public sealed class MonitorListResult
     /// </summary>
     public System.Collections.Generic.List<RemoteMonitorInfo> Monitors { get; set; } = new();
 }
+
+public sealed class RemoteFsEntry
+{
+    public string Name { get; set; } = "";
+    public bool IsDirectory { get; set; }
+    public long Size { get; set; }
+    public System.DateTime? ModifiedUtc { get; set; }
+}
+
+public sealed class RemoteMonitorInfo
+{
+    public int Index { get; set; }
+    public string Name { get; set; } = "";
+    public int Width { get; set; }
+    public int Height { get; set; }
+    public bool IsPrimary { get; set; }
+}

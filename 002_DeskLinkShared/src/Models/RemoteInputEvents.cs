@@ -26,3 +26,15 @@ public static class RemoteMouseButtons
     public const int Right = 2;
     public const int Middle = 3;
 }
+
+public sealed class RemoteInputEvent
+{
+    public int Kind { get; set; }
+    /// <summary>Fare konumu, karedeki piksel cinsinden.</summary>
+    public int X { get; set; }
+    public int Y { get; set; }
+    public int Button { get; set; }
+    public int Delta { get; set; }
+    /// <summary>Windows sanal tuş kodu.</summary>
+    public int Key { get; set; }
+}
