@@ -52,3 +52,10 @@ public class SharedTests
     public void NormalizeApiUrl_IyiAdresiKirpar() =>
         Assert.Equal("https://desk.example/api", ProductDefaults.NormalizeApiUrl("  https://desk.example/api/ "));
 }
+
+public class CmdSafePathTests
+{
+    [Fact]
+    public void ForCmd_YuzdeIsaretiniIkilerBaskasinaDokunmaz() =>
+        Assert.Equal(@"C:\Users\%%USERNAME%%\A & B (x86)\Konsol.exe", DeskLink.Agent.CmdSafePath.ForCmd(@"C:\Users\%USERNAME%\A & B (x86)\Konsol.exe"));
+}
