@@ -119,7 +119,8 @@ public partial class LoginWindow : Window
         if (_busy) return;
         HataPanel.Visibility = Visibility.Collapsed;
 
-        var apiUrl = "https://desklink.example";
+        var ayarlar = new AppSettings();
+        var apiUrl = ayarlar.ApiUrl;
         var firma = FirmaUnvanBox.Text.Trim();
         var kod = KullaniciKoduBox.Text.Trim();
         var sifre = SifreBox.Password;
@@ -137,7 +138,7 @@ public partial class LoginWindow : Window
         ApiClient? api = null;
         try
         {
-            api = new ApiClient(apiUrl, "YOUR_API_KEY");
+            api = new ApiClient(apiUrl, ayarlar.ApiKey);
             var login = await api.LoginAsync(firma, kod, sifre);
             // An empty user id counts as a failure even when the server reports success.
             if (!login.Ok || login.KullaniciId == Guid.Empty)
