@@ -53,8 +53,8 @@ public sealed class ApiClient : IDisposable
         PostAsync<OturumBaslatResponse>("api/servis/baglan",
             new ServisBaglanRequest { BaglantiKodu = baglantiKodu, Sifre = sifre, DestekKullaniciId = destekKullaniciId });
 
-    public async Task BitirOturumAsync(Guid oturumId) =>
-        await EnsureAsync(await _http.PostAsJsonAsync("api/oturum/bitir", new OturumBitirRequest { OturumId = oturumId }, Json));
+    public Task BitirOturumAsync(Guid oturumId) =>
+        PostAsync("api/oturum/bitir", new OturumBitirRequest { OturumId = oturumId });
 
     public Task<KullaniciAgentHazirlaResponse> KullaniciAgentHazirlaAsync(Guid kullaniciId) =>
         PostAsync<KullaniciAgentHazirlaResponse>("api/kullanici/agent-hazirla", new KullaniciAgentHazirlaRequest { KullaniciId = kullaniciId });
@@ -63,13 +63,20 @@ public sealed class ApiClient : IDisposable
         PostAsync<KullaniciOlusturResponse>("api/kullanici",
             new { Kodu = kodu, AdSoyad = adSoyad, Sifre = sifre, FirmaUnvani = firmaUnvani });
 
-    public async Task KullaniciAdminSetAsync(Guid kullaniciId, bool isAdmin) =>
-        await EnsureAsync(await _http.PostAsJsonAsync("api/kullanici/admin", new { KullaniciId = kullaniciId, IsAdmin = isAdmin }, Json));
+    public Task KullaniciAdminSetAsync(Guid kullaniciId, bool isAdmin) =>
+        PostAsync("api/kullanici/admin", new { KullaniciId = kullaniciId, IsAdmin = isAdmin });
 
     private async Task<T> GetAsync<T>(string yol) => await ReadAsync<T>(await _http.GetAsync(yol));
 
     private async Task<T> PostAsync<T>(string yol, object govde) =>
         await ReadAsync<T>(await _http.PostAsJsonAsync(yol, govde, Json));
+
+    /// <summary>Yanıt gövdesi olmayan POST.</summary>
+    private async Task PostAsync(string yol, object govde)
+    {
+        using var yanit = await _http.PostAsJsonAsync(yol, govde, Json);
+        await EnsureAsync(yanit);
+    }
 
     private static async Task<T> ReadAsync<T>(HttpResponseMessage yanit)
     {
