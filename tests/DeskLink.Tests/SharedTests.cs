@@ -35,6 +35,8 @@ public class SharedTests
         Assert.False(MediaPacket.TryUnpack(surum, out _, out _, out _, out _, out _));
         Assert.False(MediaPacket.TryUnpack(iyi.AsSpan(0, iyi.Length - 1), out _, out _, out _, out _, out var payload));
         Assert.True(payload.IsEmpty);
+        var tasan = (byte[])iyi.Clone(); BitConverter.TryWriteBytes(tasan.AsSpan(12, 4), int.MaxValue - 4);
+        Assert.False(MediaPacket.TryUnpack(tasan, out _, out _, out _, out _, out _));
     }
 
     [Theory]

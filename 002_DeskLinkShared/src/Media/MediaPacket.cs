@@ -56,7 +56,7 @@ public static class MediaPacket
         var len = BitConverter.ToInt32(data.Slice(12, 4));
         // Rejects a negative length or one that runs past the buffer; bytes beyond the stated
         // length are ignored.
-        if (len < 0 || HeaderSize + len > data.Length)
+        if (len < 0 || len > data.Length - HeaderSize)
             return false;
         payload = data.Slice(HeaderSize, len);
         return true;
