@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using DeskLink.Agent;
@@ -10,7 +12,7 @@ namespace DeskLink.Konsol;
 /// Konsol tek EXE: çalışan exe'nin üzerine yeni EXE yazılamaz (Windows dosya kilidi).
 /// Çözüm:
 /// 1) manifest'ten sürümü oku; yeni sürüm varsa EXE'yi <c>%ProgramData%\DeskLink\KonsolUpdate</c> altına (olmazsa %LocalAppData%) indir;
-/// 2) indirilen dosyanın FileVersion'ını doğrula;
+/// 2) indirilen dosyanın FileVersion'ını ve Authenticode imzasını (çalışan EXE ile aynı yayıncı) doğrula;
 /// 3) kısa bir .bat yaz: bu process'in kapanmasını bekle, hedef dosyaya kopyala, yeni exe'yi <c>/noupdate</c> ile başlat → döngü YOK.
 /// </summary>
 internal static class KonsolAutoUpdate
@@ -89,9 +91,9 @@ internal static class KonsolAutoUpdate
             if (bytes is null or { Length: < 200_000 }) return false;
             File.WriteAllBytes(stagePath, bytes);
 
-            // İndirilen dosya manifest'teki sürümden eski ya da mevcut sürümden yeni değilse reddet
+            // İndirilen dosya manifest'teki sürümden eski, mevcut sürümden yeni değil ya da aynı yayıncının geçerli imzasını taşımıyorsa reddet
             var stagedVer = GetFileVersion(stagePath);
-            if (stagedVer is null || stagedVer < remote || stagedVer <= current)
+            if (stagedVer is null || stagedVer < remote || stagedVer <= current || !AyniYayinciImzali(stagePath, exePath))
             {
                 try { File.Delete(stagePath); } catch { /* ignore */ }
                 return false;
@@ -134,6 +136,59 @@ internal static class KonsolAutoUpdate
             return true;
         }
         catch { return false; }
+    }
+
+    /// <summary>İmza geçerli ve güvenilir mi (WinVerifyTrust), imzalayan çalışan EXE'yi imzalayanla aynı mı.</summary>
+    private static bool AyniYayinciImzali(string path, string currentPath)
+    {
+        var yol = Marshal.StringToHGlobalUni(path);
+        var dosya = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+        try
+        {
+            Marshal.StructureToPtr(new WinTrustFileInfo { cbStruct = (uint)Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = yol }, dosya, false);
+            var data = new WinTrustData { cbStruct = (uint)Marshal.SizeOf<WinTrustData>(), dwUIChoice = 2 /* WTD_UI_NONE */, dwUnionChoice = 1 /* WTD_CHOICE_FILE */, pFile = dosya };
+            var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            if (WinVerifyTrust(IntPtr.Zero, ref action, ref data) != 0) return false;
+#pragma warning disable SYSLIB0057 // imzalı dosyadan sertifika okumanın başka yolu yok
+            return X509Certificate.CreateFromSignedFile(path).Subject == X509Certificate.CreateFromSignedFile(currentPath).Subject;
+#pragma warning restore SYSLIB0057
+        }
+        catch { return false; }
+        finally
+        {
+            Marshal.FreeHGlobal(dosya);
+            Marshal.FreeHGlobal(yol);
+        }
+    }
+
+    [DllImport("wintrust.dll")]
+    private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustFileInfo
+    {
+        public uint cbStruct;
+        public IntPtr pcwszFilePath;
+        public IntPtr hFile;
+        public IntPtr pgKnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public uint cbStruct;
+        public IntPtr pPolicyCallbackData;
+        public IntPtr pSIPClientData;
+        public uint dwUIChoice;
+        public uint fdwRevocationChecks;
+        public uint dwUnionChoice;
+        public IntPtr pFile;
+        public uint dwStateAction;
+        public IntPtr hWVTStateData;
+        public IntPtr pwszURLReference;
+        public uint dwProvFlags;
+        public uint dwUIContext;
+        public IntPtr pSignatureSettings;
     }
 
     /// <summary>Assembly sürümü; yoksa EXE FileVersion; o da yoksa 1.0.0.0.</summary>

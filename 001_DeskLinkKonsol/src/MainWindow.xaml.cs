@@ -461,13 +461,14 @@ public partial class MainWindow : Window
             var cihazlar = await _session.Api.GetServisCihazlarAsync(_session.KullaniciId);
             ServisGrid.ItemsSource = cihazlar;
             var talepler = await _session.Api.GetBekleyenTaleplerAsync();
-            ApplyTalepler(talepler, notifyNew: true);
+            ApplyTalepler(talepler, notifyNew: _seededTalepler);
+            _seededTalepler = true;
             var online = cihazlar.Count(c => c.Online);
             OzetText.Text = $"{online}/{cihazlar.Count} çevrimiçi · {talepler.Count} talep";
             DurumText.Text = $"Oto yenileme: {DateTime.Now:HH:mm:ss}";
             if (KullaniciPanel.Visibility == Visibility.Visible)
             {
-                await KullaniciYenileAsync();
+                await KullaniciYenileAsync(sessiz: true);
             }
         }
         catch
@@ -600,7 +601,7 @@ public partial class MainWindow : Window
         return accepted;
     }
 
-    private async Task KullaniciYenileAsync()
+    private async Task KullaniciYenileAsync(bool sessiz = false)
     {
         try
         {
@@ -613,7 +614,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            MessageBox.Show(ex.Message, "Kullanıcılar", MessageBoxButton.OK, MessageBoxImage.Warning);
+            if (!sessiz) MessageBox.Show(ex.Message, "Kullanıcılar", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 

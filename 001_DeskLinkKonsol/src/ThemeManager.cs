@@ -70,7 +70,7 @@ public static class ThemeManager
             S("AccentHoverBrush", "#6E2F0C");
             // Eight-digit hex is ARGB, so these soft and row brushes are partly transparent
             // overlays.
-            S("AccentSoftBrush", "#8C3E1218");
+            S("AccentSoftBrush", "#188C3E12");
             S("DangerBrush", "#9B2C2C");
             S("InputBgBrush", "#FFFDF8");
             S("OnlineBrush", "#1A8F4A");
@@ -89,7 +89,7 @@ public static class ThemeManager
             S("MutedBrush", "#B3A698");
             S("AccentBrush", "#E08A45");
             S("AccentHoverBrush", "#F0A56A");
-            S("AccentSoftBrush", "#E08A4533");
+            S("AccentSoftBrush", "#33E08A45");
             S("DangerBrush", "#E07A6A");
             S("InputBgBrush", "#171410");
             S("OnlineBrush", "#2FB567");
