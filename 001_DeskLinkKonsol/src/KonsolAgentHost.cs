@@ -15,8 +15,8 @@ internal sealed class KonsolAgentHost : IAsyncDisposable
     private readonly string _apiKey;
     private readonly string _agentToken;
     private readonly Func<string, bool> _acceptPrompt;
-    private System.Threading.CancellationTokenSource? _cts;
-    private System.Threading.Tasks.Task? _loop;
+    private CancellationTokenSource? _cts;
+    private Task? _loop;
     private DestekHubClient? _hub;
 
     /// <summary>acceptPrompt(sessionId): onay dialog'u gösterir; true ⇒ oturum kabul edilir.</summary>
@@ -42,13 +42,13 @@ internal sealed class KonsolAgentHost : IAsyncDisposable
 
     private async Task LoopAsync(CancellationToken ct)
     {
-        var cfg = new DeskLink.Agent.AgentConfig
+        var cfg = new AgentConfig
         {
             ApiUrl = _apiUrl, ApiKey = _apiKey,
             FirmaAdi = "Konsol-Ekip", CariKod = "KONSOL",
             IsServis = false, HeartbeatSaniye = 8
         };
-        using var loggerFactory = Microsoft.Extensions.Logging.LoggerFactory.Create(b => b.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning));
+        using var loggerFactory = LoggerFactory.Create(b => b.SetMinimumLevel(LogLevel.Warning));
         _hub = new DestekHubClient(cfg, loggerFactory.CreateLogger<DestekHubClient>());
         while (!ct.IsCancellationRequested)
         {
